@@ -292,9 +292,9 @@ namespace LorbeLio.ViewModel
 
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("SelectedMbDevice"));
 
-                // Tests the incoming value, not the stored one, so a value missing from the list
-                // still enables the command.
-                ConnectWiredCommand.ExecuteEnabled = (value != null && ActiveDevice == null);
+                // Tests the stored selection, so a value missing from the list leaves the command
+                // disabled.
+                ConnectWiredCommand.ExecuteEnabled = (_selectedMbDevice != null && ActiveDevice == null);
             }
         }
 

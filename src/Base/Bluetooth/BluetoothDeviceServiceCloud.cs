@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
-using Windows.Devices.Bluetooth.Background;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 
 

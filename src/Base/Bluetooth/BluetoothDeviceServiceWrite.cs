@@ -138,9 +138,8 @@ namespace LorbeLio.Base.Bluetooth
             currentOffset = rOfst;
             chunkCounter = 0;
 
-            // The multiplication is done in uint, so it wraps for files above about 42 MB
-            // (uint.MaxValue / 100).
-            progress?.Report((int)(((currentOffset * 100) / fileBytesArray.Length)));
+            // The multiplication is done in long, so large files do not wrap.
+            progress?.Report((int)(((currentOffset * 100L) / fileBytesArray.Length)));
           }
 
           // The timeout counts from the last time the confirmed offset grew, not from the start,
