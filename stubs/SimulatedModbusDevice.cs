@@ -56,7 +56,7 @@ namespace LorbeLio.Stubs
                 Input[RegIdentifier + i] = (ushort) (0xA500 + i + 1);
             }
 
-            _port = new SerialPort(portName, 115200, Parity.None, 8, StopBits.One);
+            _port = new SerialPort(portName, 115200, Parity.None, 8, StopBits.One) { ReadTimeout = 200 };
             _port.Open();
             _thread = new Thread(Serve) { IsBackground = true };
             _thread.Start();
@@ -88,38 +88,49 @@ namespace LorbeLio.Stubs
 
         private void Serve()
         {
-            try
+            while (_port.IsOpen)
             {
-                while (true)
+                try
                 {
-                    List<byte> frame = Receive(2);
-                    // Reads and single writes carry 4 bytes; a multiple write adds a byte count
-                    // and its data.
-                    frame.AddRange(Receive(frame[1] == 16 ? 5 : 4));
-                    if (frame[1] == 16)
-                    {
-                        frame.AddRange(Receive(frame[6]));
-                    }
-
-                    List<byte> crc = Receive(2);
-                    if (frame[0] != _slave || Checksum.ModbusCrcCalc(0xFFFF, frame) != (crc[0] | crc[1] << 8))
-                    {
-                        _port.DiscardInBuffer();
-                        continue;
-                    }
-
-                    List<byte> reply = new List<byte> { _slave };
-                    reply.AddRange(Answer(frame));
-                    ushort replyCrc = Checksum.ModbusCrcCalc(0xFFFF, reply);
-                    reply.Add((byte) replyCrc);
-                    reply.Add((byte) (replyCrc >> 8));
-                    _port.Write(reply.ToArray(), 0, reply.Count);
+                    ServeRequest();
+                }
+                catch (TimeoutException)
+                {
+                    // No whole request came in time; the part that came has been read and is
+                    // dropped.
+                }
+                catch (Exception)
+                {
+                    // The port was closed.
+                    return;
                 }
             }
-            catch (Exception)
+        }
+
+        private void ServeRequest()
+        {
+            List<byte> frame = Receive(2);
+            // Reads and single writes carry 4 bytes; a multiple write adds a byte count and its
+            // data.
+            frame.AddRange(Receive(frame[1] == 16 ? 5 : 4));
+            if (frame[1] == 16)
             {
-                // The port was closed.
+                frame.AddRange(Receive(frame[6]));
             }
+
+            List<byte> crc = Receive(2);
+            if (frame[0] != _slave || Checksum.ModbusCrcCalc(0xFFFF, frame) != (crc[0] | crc[1] << 8))
+            {
+                _port.DiscardInBuffer();
+                return;
+            }
+
+            List<byte> reply = new List<byte> { _slave };
+            reply.AddRange(Answer(frame));
+            ushort replyCrc = Checksum.ModbusCrcCalc(0xFFFF, reply);
+            reply.Add((byte) replyCrc);
+            reply.Add((byte) (replyCrc >> 8));
+            _port.Write(reply.ToArray(), 0, reply.Count);
         }
 
         private List<byte> Receive(int count)

@@ -19,7 +19,7 @@ namespace LorbeLio.Tests
     /// The wired jobs, through ModbusDevice as SystemViewModel joins it, against the simulated
     /// device on a pty pair.
     /// </summary>
-    public sealed class WiredTests : IDisposable
+    public sealed class WiredTests : IAsyncLifetime
     {
         private readonly Pty _pty = new Pty();
         private readonly SimulatedModbusDevice _simulated;
@@ -39,9 +39,14 @@ namespace LorbeLio.Tests
             _device.StateChanged += (sender, e) => _states.Add(e.State);
         }
 
-        public void Dispose()
+        public Task InitializeAsync()
         {
-            _device.DisconnectAsync().Wait();
+            return Task.CompletedTask;
+        }
+
+        public async Task DisposeAsync()
+        {
+            await _device.DisconnectAsync();
             _simulated.Dispose();
             _pty.Dispose();
         }

@@ -41,7 +41,7 @@ namespace LorbeLio.Base
         }
 
         /// <summary>
-        /// Raised on the thread that changed the state; no await here leaves the caller's context,
+        /// Raised on the thread that changed the state; the awaits here keep the caller's context,
         /// so handlers may touch the UI.
         /// </summary>
         public event EventHandler<StateChangedEventArgs> StateChanged;
