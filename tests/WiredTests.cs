@@ -149,6 +149,8 @@ namespace LorbeLio.Tests
             _simulated.SendToCloud(sent);
             await _device.ConnectAsync();
             await _device.SetTermsAndConditionsAccepted(true);
+            // A key asked for outside cloud mode times out and leaves the next request unharmed.
+            Assert.Null(await _device.GetCloudKey());
 
             Task cloud = _device.CloudMode();
             for (int i = 0; i < 200 && _simulated.ReceivedFromCloud().Length < sent.Length; ++i)
@@ -173,6 +175,9 @@ namespace LorbeLio.Tests
             await _device.DisconnectAsync();
 
             Assert.Equal(Device.DeviceState.Disconnected, _device.State);
+            await _device.ConnectAsync();
+            Assert.Equal("Config.dat", await _device.FileReadNameAsync(Device.FileId.ConfigurationData));
+            await _device.DisconnectAsync();
             var again = new ModbusDeviceConfig(_pty.A).CreateDevice(115200, Parity.None, StopBits.One, 1);
             await again.ConnectAsync();
             await again.DisconnectAsync();
@@ -210,6 +215,22 @@ namespace LorbeLio.Tests
             Assert.Equal(Bytes(600), _simulated.Files[(int) Device.FileId.ConfigurationData]);
             Assert.Equal(0, _simulated.Holding[2001]);
             Assert.Equal(0, _simulated.Holding[2004]);
+            Assert.Equal(Device.DeviceState.Connected, _device.State);
+        }
+
+        [Fact]
+        public async Task TransfersFailPlainlyWhenTheDeviceStopsAnswering()
+        {
+            await _device.ConnectAsync();
+            _simulated.Dispose();
+
+            var read = await Assert.ThrowsAsync<Exception>(() =>
+                _device.FileReadDataAsync(Device.FileId.ConfigurationData, new MemoryStream(), null));
+            var write = await Assert.ThrowsAsync<Exception>(() =>
+                _device.FileWriteDataAsync(Device.FileId.ConfigurationData, new MemoryStream(Bytes(10)), null));
+
+            Assert.Equal("The file was not received", read.Message);
+            Assert.Equal("Could not initialize write process", write.Message);
             Assert.Equal(Device.DeviceState.Connected, _device.State);
         }
 

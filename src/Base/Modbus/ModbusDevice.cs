@@ -102,8 +102,8 @@ namespace LorbeLio.Base.Modbus
 
         protected override Task ProcessDisconnectAsync()
         {
-            _port?.Dispose();
-            _port = null;
+            // The port is closed but kept, so the same device can connect again.
+            _port.Close();
             return Task.FromResult(false);
         }
 
@@ -176,6 +176,8 @@ namespace LorbeLio.Base.Modbus
             int offset = 0;
             ushort fileAddress = (ushort) ((int) id << 13);
             var rx = await ModbusMaster.ReadInputAsync(_port, _slaveId, fileAddress, 63); // 2 length + 61 name
+            if (rx == null)
+                return false;
             // Size is high word then low word: 0x0001, 0x0002 gives 65538 bytes.
             int size = rx.ElementAt(0) * 0x10000 + rx.ElementAt(1);
             int received = 0;
@@ -257,7 +259,7 @@ namespace LorbeLio.Base.Modbus
             var writeLock1 = await ModbusMaster.ReadHoldingAsync(_port, _slaveId, RegHoldingWriteLock1, 1);
             var writeLock2 = await ModbusMaster.ReadHoldingAsync(_port, _slaveId, RegHoldingWriteLock2, 1);
 
-            if (writeLock1.First() != CodeLock1 || writeLock2.First() != CodeLock2)
+            if (writeLock1?.First() != CodeLock1 || writeLock2?.First() != CodeLock2)
             {
                 // Clears both codes so a failed unlock does not leave the device half unlocked.
                 await ModbusMaster.WriteSingleAsync(_port, _slaveId, RegHoldingWriteLock1, 0);
@@ -598,6 +600,8 @@ namespace LorbeLio.Base.Modbus
 
         protected override async Task<string> ProcessGetCloudKeyAsync(CancellationToken ct)
         {
+            // A release left by an earlier request that timed out is dropped first.
+            _semaphoreKeyRequest.Wait(0);
             _cloudKey = null;
             _keyRequestSent = false;
             _keyRequestActive = true;
