@@ -868,7 +868,7 @@ namespace LorbeLio.ViewModel
                 AppState.Instance.AppMessage("Transmitting Upgrade Package...");
 
                 // The archive is sent entry by entry, each as its own device file write.
-                var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+                using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
 
                 var packHelper = new PackageHelper(stream);
                 var fileCount = packHelper.NumberOfFilesInZip();
@@ -881,6 +881,7 @@ namespace LorbeLio.ViewModel
                     var task = AppState.Instance.ActiveDevice.FileWriteDataAsync(packFileStream.Item1, packFileStream.Item2, _taskProgress);
                     AppState.Instance.AppMessage(string.Format("Transmitting file {0} of {1}", (i+1), fileCount));
                     await task;
+                    packFileStream.Item2.Close();
 
                     // Stops the loop with an error if the device went away during the last entry.
                     if (AppState.Instance.ActiveDevice == null)
@@ -907,7 +908,7 @@ namespace LorbeLio.ViewModel
             {
                 AppState.Instance.AppMessage("Transmitting Configuration Data...");
 
-                var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+                using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
                 await AppState.Instance.ActiveDevice.FileWriteDataAsync(Device.FileId.ConfigurationData, stream, _taskProgress);
                 stream.Close();
                 AppState.Instance.AppMessage("Task complete");
@@ -930,7 +931,7 @@ namespace LorbeLio.ViewModel
                 AppState.Instance.AppMessage("Receiving Configuration Data...");
 
                 // FileMode.Create truncates an existing file at path before the read starts.
-                var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+                using var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
 
                 await AppState.Instance.ActiveDevice.FileReadDataAsync(Device.FileId.ConfigurationData, stream, _taskProgress);
 
@@ -955,7 +956,7 @@ namespace LorbeLio.ViewModel
             {
                 AppState.Instance.AppMessage("Receiving Data Log...");
 
-                var fileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+                using var fileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
                 // The log is buffered in memory and parsed in full before any rows are written.
                 var tempStream = new MemoryStream();
 
