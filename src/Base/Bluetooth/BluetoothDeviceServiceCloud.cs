@@ -331,7 +331,10 @@ namespace LorbeLio.Base.Bluetooth
         public override async Task Disconnect()
         {
             if (_cloudTransmit != null)
+            {
                 await SetCharacteristicConfigurationNotify(_cloudTransmit, false);
+                _cloudTransmit.ValueChanged -= CloudTransmit_ValueChanged;
+            }
 
             (_cloud as IDisposable)?.Dispose();
             System.GC.Collect();

@@ -227,6 +227,7 @@ namespace LorbeLio.Base.Bluetooth
                 // Notifications are switched off while the characteristic is still valid, before
                 // the service is disposed.
                 await SetCharacteristicConfigurationNotify(_readData, false);
+                _readData.ValueChanged -= ReadData_ValueChanged;
             }
             _read?.Dispose();
             System.GC.Collect();
