@@ -13,32 +13,32 @@ namespace LorbeLio.Base
         /// </summary>
         public static ushort ModbusCrcCalc(ushort init, IEnumerable<byte> buf, int length = -1)
         {
-            var num = init;
+            var crc = init;
             // Counts processed bytes; a negative length never matches, so the whole buffer is
             // used.
-            int num2 = 0;
+            int processed = 0;
 
             foreach (byte data in buf)
             {
-                num ^= data;
+                crc ^= data;
                 for (int i = 0; i < 8; i++)
                 {
                     // The low bit is tested before the shift; a set bit means the polynomial is
                     // XORed in.
-                    bool carry = (num & 1) != 0;
-                    num >>= 1;
+                    bool carry = (crc & 1) != 0;
+                    crc >>= 1;
                     if (carry)
                     {
-                        num ^= 0xA001;
+                        crc ^= 0xA001;
                     }
                 }
-                num2++;
-                if (num2 == length)
+                processed++;
+                if (processed == length)
                 {
                     break;
                 }
             }
-            return num;
+            return crc;
         }
     }
 }
