@@ -171,7 +171,6 @@ namespace LorbeLio.Base.Modbus
         {
             bool result = true;
             progress?.Report(0);
-            DateTime start = DateTime.Now;
             DateTime lastOkTime = DateTime.Now;
             int offset = 0;
             ushort fileAddress = (ushort) ((int) id << 13);
@@ -235,7 +234,6 @@ namespace LorbeLio.Base.Modbus
 
             if (result)
             {
-                double totalTime = (DateTime.Now - start).TotalSeconds;
                 progress?.Report(100);
             }
 
@@ -267,7 +265,6 @@ namespace LorbeLio.Base.Modbus
                 throw new Exception("Could not initialize write process");
             }
 
-            DateTime start = DateTime.Now;
             DateTime lastOkTime = DateTime.Now;
             int offset = 0;
             ushort fileAddress = (ushort) ((int) id << 13);
@@ -317,8 +314,6 @@ namespace LorbeLio.Base.Modbus
                     break;
                 }
             }
-
-            double totalTime = (DateTime.Now - start).TotalSeconds;
 
             // Lock codes are cleared on every path past the unlock, including cancel and timeout.
             await ModbusMaster.WriteSingleAsync(_port, _slaveId, RegHoldingWriteLock1, 0);
@@ -416,7 +411,7 @@ namespace LorbeLio.Base.Modbus
                         // Caps the copy to the bytes actually returned; three header words precede
                         // the payload.
                         int available = Math.Max(0, (rx.Length - 3) * 2);
-                        int count = Math.Min((int) rxLength, available);
+                        int count = Math.Min(rxLength, available);
                         if (count > 0)
                         {
                             for (int i = 0; i < count; ++i)
@@ -497,14 +492,14 @@ namespace LorbeLio.Base.Modbus
         {
             var state = await ModbusMaster.ReadInputAsync(_port, _slaveId, RegCloudState, 1);
             // No reply reads as NotConnected.
-            return (CloudState) (state == null || state.Length == 0 ? 0 : state[0]);
+            return state == null || state.Length == 0 ? CloudState.NotConnected : (CloudState) state[0];
         }
 
         private async Task<KeyRequestControl> GetRequestState()
         {
             var state = await ModbusMaster.ReadHoldingAsync(_port, _slaveId, RegKeyRequestControl, 1);
             // No reply reads as RequestDenied, which ends a pending key request.
-            return (KeyRequestControl) (state == null || state.Length == 0 ? 3 : state[0]);
+            return state == null || state.Length == 0 ? KeyRequestControl.RequestDenied : (KeyRequestControl) state[0];
         }
 
         private async Task KeyRequest(CancellationToken ct)
@@ -560,7 +555,7 @@ namespace LorbeLio.Base.Modbus
                 var key = await ModbusMaster.ReadInputAsync(_port, _slaveId, RegKeyData, 5);
                 _cloudKey = (key == null || key.Length == 0)
                     ? null
-                    : ModbusDataToString(key.ToArray());
+                    : ModbusDataToString(key);
                 // Keys longer than 6 characters are grouped as 3-3-rest, e.g. "ABCDEFGH" becomes
                 // "ABC-DEF-GH".
                 if (_cloudKey?.Length > 6)
