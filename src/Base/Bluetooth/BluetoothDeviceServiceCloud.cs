@@ -159,7 +159,7 @@ namespace LorbeLio.Base.Bluetooth
                 }
 
                 var connectionTime = DateTime.Now - _connectionCheckTimeSpan;
-                var data = new Byte[] { 0 };
+                var data = new Byte[] { StateDisabled };
                 if (await _cloudState.WriteValueAsync(data.AsBuffer()) != GattCommunicationStatus.Success)
                     throw new Exception("Could not initialize cloud process");
                 data[0] = StateEnabled;
@@ -269,7 +269,7 @@ namespace LorbeLio.Base.Bluetooth
                     _client = null;
                 }
 
-                var data = new Byte[] { 0 };
+                var data = new Byte[] { StateDisabled };
                 if (await _cloudState.WriteValueAsync(data.AsBuffer()) != GattCommunicationStatus.Success)
                     throw new Exception("Could not initialize cloud process");
             }
@@ -311,9 +311,6 @@ namespace LorbeLio.Base.Bluetooth
 
 
 
-        public BluetoothDeviceServiceCloud()
-        {}
-
         public override async Task Connect(BluetoothLEDevice device)
         {
             _cloud = await GetService(device, ServiceCloud);
@@ -336,7 +333,7 @@ namespace LorbeLio.Base.Bluetooth
                 _cloudTransmit.ValueChanged -= CloudTransmit_ValueChanged;
             }
 
-            (_cloud as IDisposable)?.Dispose();
+            _cloud?.Dispose();
             System.GC.Collect();
 
             _cloudState = null;

@@ -58,7 +58,7 @@ namespace LorbeLio.Base.Bluetooth
                     var count = data.Length - 4;
                     if (count > 0)
                     {
-                        _receiveOffset += ((uint)count);
+                        _receiveOffset += (uint)count;
                         _receiveData.AddRange(data.Skip(4));
 
                         // The chunk is complete once the requested byte count has arrived. Wait(0)
@@ -92,14 +92,14 @@ namespace LorbeLio.Base.Bluetooth
             if ((await _readId.WriteValueAsync(BitConverter.GetBytes((uint)0).AsBuffer())) != GattCommunicationStatus.Success)
                 return null;
 
-            if ((await _readId.WriteValueAsync(BitConverter.GetBytes((uint)fileId).AsBuffer())) != GattCommunicationStatus.Success)
+            if ((await _readId.WriteValueAsync(BitConverter.GetBytes(fileId).AsBuffer())) != GattCommunicationStatus.Success)
                 return null;
 
-            var sizeData = await _readName.ReadValueAsync(BluetoothCacheMode.Uncached);
-            if (sizeData.Status != GattCommunicationStatus.Success)
+            var nameData = await _readName.ReadValueAsync(BluetoothCacheMode.Uncached);
+            if (nameData.Status != GattCommunicationStatus.Success)
                 return null;
 
-            var data = sizeData.Value.Length > 0 ? Encoding.UTF8.GetString(sizeData.Value.ToArray()) : "";
+            var data = nameData.Value.Length > 0 ? Encoding.UTF8.GetString(nameData.Value.ToArray()) : "";
 
             // Writing 0 again deselects the file; its result is ignored because the name has
             // already been read.
@@ -112,28 +112,27 @@ namespace LorbeLio.Base.Bluetooth
         {
             bool success = true;
             progress?.Report(0);
-            DateTime startTime = DateTime.Now;
 
             if ((await _readId.WriteValueAsync(BitConverter.GetBytes((uint)0).AsBuffer())) != GattCommunicationStatus.Success)
                 success = false;
 
-            if ((await _readId.WriteValueAsync(BitConverter.GetBytes((uint)fileId).AsBuffer())) != GattCommunicationStatus.Success)
+            if ((await _readId.WriteValueAsync(BitConverter.GetBytes(fileId).AsBuffer())) != GattCommunicationStatus.Success)
                 success = false;
 
             // The name is read even though only its status is used, so the selection sequence
             // matches ProcessFileReadName.
-            var sizeData = await _readName.ReadValueAsync(BluetoothCacheMode.Uncached);
-            if (sizeData.Status != GattCommunicationStatus.Success)
+            var nameData = await _readName.ReadValueAsync(BluetoothCacheMode.Uncached);
+            if (nameData.Status != GattCommunicationStatus.Success)
                 success = false;
 
-            var sizeData2 = await _readSize.ReadValueAsync(BluetoothCacheMode.Uncached);
-            if (sizeData2.Status != GattCommunicationStatus.Success)
+            var sizeData = await _readSize.ReadValueAsync(BluetoothCacheMode.Uncached);
+            if (sizeData.Status != GattCommunicationStatus.Success)
                 success = false;
 
             // A missing or short size value leaves requestSize at 0, so no data is fetched and
             // false is returned.
             UInt32 requestSize = 0;
-            var sizeBytes = sizeData2.Status == GattCommunicationStatus.Success && sizeData2.Value != null ? sizeData2.Value.ToArray() : null;
+            var sizeBytes = sizeData.Status == GattCommunicationStatus.Success && sizeData.Value != null ? sizeData.Value.ToArray() : null;
             if (sizeBytes != null && sizeBytes.Length >= 4)
                 requestSize = BitConverter.ToUInt32(sizeBytes, 0);
             else
@@ -163,12 +162,12 @@ namespace LorbeLio.Base.Bluetooth
                     {
                         _receiveData.Clear();
 
-                        _receiveOffset = (requestOffset);
-                        _receiveTotal = (requestStep);
+                        _receiveOffset = requestOffset;
+                        _receiveTotal = requestStep;
                         _receiveActive = true;
                     }
 
-                    await _readLimit.WriteValueAsync(BitConverter.GetBytes((uint)requestStep).AsBuffer());
+                    await _readLimit.WriteValueAsync(BitConverter.GetBytes(requestStep).AsBuffer());
 
                     // The timeout result is not checked. Whatever bytes arrived are written and
                     // the offset advances by that count, so a short chunk resumes at the next
@@ -199,7 +198,6 @@ namespace LorbeLio.Base.Bluetooth
 
             if (success)
             {
-                var timeElapsed = (DateTime.Now - startTime).TotalSeconds;
                 progress?.Report(100);
             }
             return success;

@@ -61,7 +61,6 @@ namespace LorbeLio.Base.Bluetooth
 
       progress?.Report(0);
 
-      var tsStart = DateTime.Now;
       var maxTimeOut = DateTime.Now;
 
       var buffer = BitConverter.GetBytes(fileId).AsBuffer();
@@ -109,37 +108,36 @@ namespace LorbeLio.Base.Bluetooth
           Array.Copy(offsetBytes, byteArray, offsetBytes.Length);
           Array.Copy(fileBytesArray, currentOffset, byteArray, offsetBytes.Length, chunkSize);
 
-          var buffer4Write = byteArray.AsBuffer();
-          var result = await _writeData.WriteValueAsync(buffer4Write, Windows.Devices.Bluetooth.GenericAttributeProfile.GattWriteOption.WriteWithoutResponse);
+          await _writeData.WriteValueAsync(byteArray.AsBuffer(), Windows.Devices.Bluetooth.GenericAttributeProfile.GattWriteOption.WriteWithoutResponse);
           
           currentOffset += chunkSize;
           // The offset is polled only every 1024 chunks (16 KiB at 16 bytes each) or once the end
           // is reached, because each uncached read costs a round trip.
           if (++chunkCounter >= 1024 || currentOffset >= fileBytesArray.Length)
           {
-            var widthOffsetResult = await _writeOffset.ReadValueAsync(BluetoothCacheMode.Uncached);
-            if (widthOffsetResult.Status != Windows.Devices.Bluetooth.GenericAttributeProfile.GattCommunicationStatus.Success)
+            var writeOffsetResult = await _writeOffset.ReadValueAsync(BluetoothCacheMode.Uncached);
+            if (writeOffsetResult.Status != Windows.Devices.Bluetooth.GenericAttributeProfile.GattCommunicationStatus.Success)
             {
               success = false;
               break;
             }
 
-            var offsetBytesRead = widthOffsetResult.Value.ToArray();
-            var rOfst = BitConverter.ToUInt32(offsetBytesRead, 0);
-            if (rOfst > maxOffset)
+            var offsetBytesRead = writeOffsetResult.Value.ToArray();
+            var confirmedOffset = BitConverter.ToUInt32(offsetBytesRead, 0);
+            if (confirmedOffset > maxOffset)
             {
-              maxOffset = rOfst;
+              maxOffset = confirmedOffset;
               maxTimeOut = DateTime.Now;
             }
 
             // The device's confirmed offset replaces the local one, so a lost WriteWithoutResponse
             // chunk is resent from there. Example: after sending up to 16384 bytes, a reply of
             // 16000 restarts the next chunk at 16000.
-            currentOffset = rOfst;
+            currentOffset = confirmedOffset;
             chunkCounter = 0;
 
             // The multiplication is done in long, so large files do not wrap.
-            progress?.Report((int)(((currentOffset * 100L) / fileBytesArray.Length)));
+            progress?.Report((int)(currentOffset * 100L / fileBytesArray.Length));
           }
 
           // The timeout counts from the last time the confirmed offset grew, not from the start,
@@ -162,9 +160,6 @@ namespace LorbeLio.Base.Bluetooth
 
       if (success)
       {
-        var tsEnd = DateTime.Now;
-        var elapsedTime = (tsEnd - tsStart).TotalSeconds;
-
         progress?.Report(100);
       }
 
@@ -179,7 +174,7 @@ namespace LorbeLio.Base.Bluetooth
     {
       _write = await GetService(device, ServiceWrite);
       _writeId = await GetCharacteristic(_write, CharacteristicWriteId);
-      var writeName = await GetCharacteristic(_write, CharacteristicWriteName);
+      await GetCharacteristic(_write, CharacteristicWriteName);
       _writeSize = await GetCharacteristic(_write, CharacteristicWriteSize);
       _writeOffset = await GetCharacteristic(_write, CharacteristicWriteOffset);
       _writeData = await GetCharacteristic(_write, CharacteristicWriteData);
