@@ -13,23 +13,21 @@ namespace LorbeLio.Converter
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // A non-bool input, null included, throws instead of being passed through.
-            if (!(value is bool))
+            if (!(value is bool b))
             {
                 throw new ArgumentNullException(nameof(value));
             }
 
-            bool b = (bool)value;
             return !b;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (!(value is bool))
+            if (!(value is bool b))
             {
                 throw new ArgumentNullException(nameof(value));
             }
 
-            bool b = (bool)value;
             return !b;
         }
     }

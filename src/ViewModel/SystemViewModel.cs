@@ -139,33 +139,33 @@ namespace LorbeLio.ViewModel
             }, false);
             TransmitUpgradeCommand = new Command(async e =>
             {
-                if (e is string)
+                if (e is string path)
                 {
-                    await TransmitUpgrade((string)e);
+                    await TransmitUpgrade(path);
                 }
 
             }, true);
             TransmitConfigurationCommand = new Command(async e =>
             {
-                if (e is string)
+                if (e is string path)
                 {
-                    await TransmitConfiguration((string)e);
+                    await TransmitConfiguration(path);
                 }
 
             }, true);
             ReceiveConfigurationCommand = new Command(async e =>
             {
-                if (e is string)
+                if (e is string path)
                 {
-                    await ReceiveConfiguration((string)e);
+                    await ReceiveConfiguration(path);
                 }
 
             }, true);
             ReceiveDataLogCommand = new Command(async e =>
             {
-                if (e is string)
+                if (e is string path)
                 {
-                    await ReceiveDataLog((string)e);
+                    await ReceiveDataLog(path);
                 }
 
             }, true);
@@ -791,14 +791,12 @@ namespace LorbeLio.ViewModel
 
             // If the connected Bluetooth device drops out of the discovered list, the connection
             // is closed.
-            if (ActiveDevice is BluetoothDevice)
+            if (ActiveDevice is BluetoothDevice bluetoothDevice)
             {
-                var bAd = (BluetoothDevice)ActiveDevice;
-
                 bool found = false;
                 foreach (var device in _leAvailableDevices.Devices)
                 {
-                    if (device.Address == bAd.Address)
+                    if (device.Address == bluetoothDevice.Address)
                     {
                         found = true;
                         break;
@@ -819,14 +817,12 @@ namespace LorbeLio.ViewModel
             }
 
             // Same rule for serial: a removed port closes the active connection.
-            if (ActiveDevice is ModbusDevice)
+            if (ActiveDevice is ModbusDevice modbusDevice)
             {
-                var sAd = (ModbusDevice)ActiveDevice;
-
                 bool found = false;
                 foreach (var device in _mbAvailableDevices.Devices)
                 {
-                    if (device.PortName == sAd.PortName)
+                    if (device.PortName == modbusDevice.PortName)
                     {
                         found = true;
                         break;
